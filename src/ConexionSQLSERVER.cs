@@ -386,13 +386,12 @@ namespace GarvoZo
                         }
 
                         //'Llenamos el dataset
-                        cmdDS.Connection = CadenaConexionCD;
                         cmdDS.Connection.Open();
                         // AddWithKey loads primary key information, so the filled tables carry
                         // their keys and constraints.
                         daDS.MissingSchemaAction = MissingSchemaAction.AddWithKey;
                         daDS.Fill(ds);
-                        CadenaConexionCD.Close();
+                        cmdDS.Connection.Close();
 						break;
 					case tipoConsulta.S:
                         cmdDS.CommandTimeout = 10000;
