@@ -10,3 +10,4 @@ pkill -f sqlserver-standin/SqlServer.dll || true
 nohup dotnet /tmp/sqlserver-standin/SqlServer.dll 1433 > /tmp/sqlserver-standin.log 2>&1 &
 until (exec 3<>/dev/tcp/127.0.0.1/1433) 2>/dev/null; do sleep 0.5; done
 pgrep -x Xvfb > /dev/null || (nohup Xvfb :99 -screen 0 1024x768x24 > /dev/null 2>&1 &)
+until [ -e /tmp/.X11-unix/X99 ]; do sleep 0.2; done
