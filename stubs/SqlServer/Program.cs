@@ -57,8 +57,9 @@ class SqlServer
                 if (tipo == 0x10 && bd == null) break;
             }
         }
-        catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
+        catch (Exception)
         {
+            // The client left, or sent what the stand-in does not speak: only this connection ends.
         }
         finally
         {
