@@ -14,6 +14,7 @@ class SqlServer
 {
     static readonly Encoding U = Encoding.Unicode;
     static readonly DateTime Base1900 = new DateTime(1900, 1, 1);
+    static readonly byte[] Intercalacion = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
     static string MariaDB = "localhost:3306";
 
     static void Main(string[] args)
@@ -122,7 +123,7 @@ class SqlServer
         }
         tamano = BitConverter.ToInt32(d, 8);
         EnvChange(w, 1, Texto(baseDatos), Texto("master"));
-        EnvChange(w, 7, new byte[] { 5, 0x09, 0x04, 0xD0, 0x00, 0x34 }, new byte[] { 0 });
+        EnvChange(w, 7, new byte[] { 5 }.Concat(Intercalacion).ToArray(), new byte[] { 0 });
         EnvChange(w, 4, Texto(tamano.ToString()), Texto("4096"));
         var programa = Texto("SqlServer stand-in");
         w.Write((byte)0xAD);
@@ -267,7 +268,11 @@ class SqlServer
             {
                 w.Write(Clase(c));
                 if (Clase(c) == 0x6A) w.Write(new byte[] { 17, (byte)Math.Min(c.NumericPrecision ?? 38, 38), (byte)(c.NumericScale ?? 0) });
-                else if (Clase(c) == 0xE7) w.Write(new byte[] { 0x40, 0x1F, 0x09, 0x04, 0xD0, 0x00, 0x34 });
+                else if (Clase(c) == 0xE7)
+                {
+                    w.Write((ushort)8000);
+                    w.Write(Intercalacion);
+                }
                 else w.Write(Largo(c));
             }
             w.Write(Texto(c.ColumnName));
