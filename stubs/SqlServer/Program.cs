@@ -158,11 +158,13 @@ class SqlServer
         string nombre = U.GetString(r.ReadBytes(r.ReadUInt16() * 2));
         r.ReadUInt16();
         var valores = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        int recibidos = 0;
         while (r.BaseStream.Position < d.Length)
         {
             string parametro = U.GetString(r.ReadBytes(r.ReadByte() * 2)).TrimStart('@');
             r.ReadByte();
             valores[parametro] = LeerValor(r);
+            recibidos++;
         }
         var consulta = new MySqlCommand("SELECT PARAMETER_NAME FROM information_schema.PARAMETERS WHERE SPECIFIC_SCHEMA = DATABASE() " +
             "AND SPECIFIC_NAME = @nombre AND ROUTINE_TYPE = 'PROCEDURE' ORDER BY ORDINAL_POSITION", bd);
@@ -172,10 +174,12 @@ class SqlServer
         {
             while (l.Read()) orden.Add(l.GetString(0));
         }
-        var llamada = new MySqlCommand("CALL `" + nombre.Replace("`", "``") + "`(" + string.Join(", ", orden.Select((p, i) => "@p" + i)) + ")", bd);
-        for (int i = 0; i < orden.Count; i++)
+        // As on SQL Server, a call with more arguments than the procedure has fails: MariaDB counts them.
+        int argumentos = Math.Max(orden.Count, recibidos);
+        var llamada = new MySqlCommand("CALL `" + nombre.Replace("`", "``") + "`(" + string.Join(", ", Enumerable.Range(0, argumentos).Select(i => "@p" + i)) + ")", bd);
+        for (int i = 0; i < argumentos; i++)
         {
-            llamada.Parameters.AddWithValue("@p" + i, valores.GetValueOrDefault(orden[i], DBNull.Value));
+            llamada.Parameters.AddWithValue("@p" + i, i < orden.Count ? valores.GetValueOrDefault(orden[i], DBNull.Value) : DBNull.Value);
         }
         Ejecutar(llamada, w, true);
     }
