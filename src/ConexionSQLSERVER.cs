@@ -301,6 +301,8 @@ namespace GarvoZo
                         cmdDt.Connection.Open();
                         daDt.Fill(dt);
                         cConector.Close();
+                        // The parameters have been sent, so the next procedure call starts with none.
+                        Parametros.Clear();
 						break;
 					case tipoConsulta.S:
                         // The timeout is in seconds, so 10000 allows about 2 hours 47 minutes.
@@ -392,6 +394,7 @@ namespace GarvoZo
                         daDS.MissingSchemaAction = MissingSchemaAction.AddWithKey;
                         daDS.Fill(ds);
                         cmdDS.Connection.Close();
+                        Parametros.Clear();
 						break;
 					case tipoConsulta.S:
                         cmdDS.CommandTimeout = 10000;
@@ -528,9 +531,8 @@ namespace GarvoZo
 
                 da.Fill(dt);
                 cConector.Close();
-                // Only this method clears the parameters, and only after a successful fill.
-                // CargarDataTable and CargarDataSet leave them in place, so they are sent again on
-                // the next procedure call. If the fill throws, the collection is kept as well.
+                // The parameters are cleared after a successful fill, as in CargarDataTable and
+                // CargarDataSet. If the fill throws, the collection is kept.
                 Parametros.Clear();
 
 

@@ -46,7 +46,12 @@ public class ConexionSQLSERVERTests
 
         Assert.Empty(Mensajes(() => dt = conexion.CargarDataTable("BuscarClientes")));
         Assert.Equal("Ana Ruiz", ((DataRow)Assert.Single(dt.Rows))["Nombre"]);
-        Assert.Equal(3, conexion.Parametros.Count);
+
+        // The next call in a row sends only its own parameters.
+        conexion.AgregarParametro("pActivo", true);
+        conexion.AgregarParametro("pNivelMinimo", 5L);
+        Assert.Empty(Mensajes(() => dt = conexion.CargarDataTable("BuscarUsuarios", tipoConsulta.P, tipoAcceso.S)));
+        Assert.Equal("admin", ((DataRow)Assert.Single(dt.Rows))["Usuario"]);
     }
 
     [Fact]
@@ -128,6 +133,11 @@ public class ConexionSQLSERVERTests
 
         Assert.Empty(Mensajes(() => ds = conexion.CargarDataSet("BuscarUsuarios", tipoConsulta.P, tipoAcceso.S)));
         Assert.Equal("antiguo", ((DataRow)Assert.Single(ds.Tables[0].Rows))["Usuario"]);
+
+        conexion.AgregarParametro("pActivo", true);
+        conexion.AgregarParametro("pNivelMinimo", 5L);
+        Assert.Empty(Mensajes(() => ds = conexion.CargarDataSet("BuscarUsuarios", tipoConsulta.P, tipoAcceso.S)));
+        Assert.Equal("admin", ((DataRow)Assert.Single(ds.Tables[0].Rows))["Usuario"]);
     }
 
     [Fact]
