@@ -296,11 +296,17 @@ namespace GarvoZo
 						//Llenamos el Datatable
                         cmdDt.Connection = cConector;
                         // The connection is opened by hand, and Fill leaves an open connection
-                        // open, which is why it is closed explicitly after the fill. If Fill
-                        // throws, the close is skipped.
+                        // open, which is why it is closed explicitly after the fill, also when
+                        // Fill throws.
                         cmdDt.Connection.Open();
-                        daDt.Fill(dt);
-                        cConector.Close();
+                        try
+                        {
+                            daDt.Fill(dt);
+                        }
+                        finally
+                        {
+                            cConector.Close();
+                        }
                         // The parameters have been sent, so the next procedure call starts with none.
                         Parametros.Clear();
 						break;
@@ -392,8 +398,14 @@ namespace GarvoZo
                         // AddWithKey loads primary key information, so the filled tables carry
                         // their keys and constraints.
                         daDS.MissingSchemaAction = MissingSchemaAction.AddWithKey;
-                        daDS.Fill(ds);
-                        cmdDS.Connection.Close();
+                        try
+                        {
+                            daDS.Fill(ds);
+                        }
+                        finally
+                        {
+                            cmdDS.Connection.Close();
+                        }
                         Parametros.Clear();
 						break;
 					case tipoConsulta.S:
@@ -461,10 +473,15 @@ namespace GarvoZo
 
                 cmdSql.CommandText = cadenaSQL;
 
-                cmdSql.ExecuteNonQuery();
-                // This line is reached only on success. If the command throws, the connection is
-                // left open.
-                cmdSql.Connection.Close();
+                // The connection is closed also when the command throws.
+                try
+                {
+                    cmdSql.ExecuteNonQuery();
+                }
+                finally
+                {
+                    cmdSql.Connection.Close();
+                }
             }
             catch (Exception ex)
             {
@@ -529,8 +546,14 @@ namespace GarvoZo
                 cmdDt.Connection = cConector;
                 cmdDt.Connection.Open();
 
-                da.Fill(dt);
-                cConector.Close();
+                try
+                {
+                    da.Fill(dt);
+                }
+                finally
+                {
+                    cConector.Close();
+                }
                 // The parameters are cleared after a successful fill, as in CargarDataTable and
                 // CargarDataSet. If the fill throws, the collection is kept.
                 Parametros.Clear();
