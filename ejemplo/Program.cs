@@ -26,8 +26,6 @@ namespace Ejemplo
             conexion.EjecutarSQL("UPDATE Clientes SET Saldo = Saldo + 10 WHERE Ciudad = 'Sevilla'");
             Mostrar("Sevilla tras EjecutarSQL", conexion.CargarDataTable("Select Nombre, Saldo From Clientes Where Ciudad = 'Sevilla'", ConexionSQLSERVER.tipoConsulta.S));
 
-            // CargarDataTable keeps its parameters, so this call starts from a new object.
-            conexion = new ConexionSQLSERVER();
             conexion.AgregarParametro("pActivo", true);
             conexion.AgregarParametro("pNivelMinimo", 1L);
             Mostrar("BuscarUsuarios (seguridad)", conexion.EjecutarProcedimientoAlmacenado("BuscarUsuarios", ConexionSQLSERVER.tipoAcceso.S));
