@@ -154,8 +154,8 @@ namespace GarvoZo
                 // The string uses SQL Server authentication with the stored user and password, not
                 // Windows authentication. Changing Servidor or BaseDatos through the properties
                 // takes effect on the next connection, because the string is rebuilt every time.
-                string strConectar = ("Server=" + Servidor + "; DataBase=" + BaseDatos + "; ");
-                strConectar = (strConectar + "user id=" + UsuarioBBDD + ";password=" + PassBBDD);
+                string strConectar = "Server=" + Servidor + "; DataBase=" + BaseDatos + "; ";
+                strConectar = strConectar + "user id=" + UsuarioBBDD + ";password=" + PassBBDD;
                 return strConectar;
             }
             catch (Exception ex)
@@ -173,8 +173,8 @@ namespace GarvoZo
             try
             {
                 // Same as StrConexion but pointing at BaseDatosSEG.
-                string strConectar = ("Server=" + Servidor + "; DataBase=" + BaseDatosSEG + "; ");
-                strConectar = (strConectar + "user id=" + UsuarioBBDD + ";password=" + PassBBDD);
+                string strConectar = "Server=" + Servidor + "; DataBase=" + BaseDatosSEG + "; ";
+                strConectar = strConectar + "user id=" + UsuarioBBDD + ";password=" + PassBBDD;
                 return strConectar;
             }
             catch (Exception ex)
@@ -194,7 +194,7 @@ namespace GarvoZo
             SqlConnection cConector = null;
             try
             {
-                //'Creamos una nueva cadena de conexion
+                //Creamos una nueva cadena de conexion
                 cConector = new SqlConnection(StrConexion());
                 return cConector;
             }
@@ -212,7 +212,7 @@ namespace GarvoZo
             SqlConnection cConector = null;
             try
             {
-                //'Creamos una nueva cadena de conexion
+                //Creamos una nueva cadena de conexion
                 cConector = new SqlConnection(StrConexionSEG());
                 return cConector;
             }
@@ -243,7 +243,7 @@ namespace GarvoZo
                     // With T the argument is a table name and is wrapped in a select. For example
                     // "Clientes" becomes "Select * From Clientes". It is concatenated as is, so
                     // the name must already be valid SQL.
-                    strSQL = "Select * From " + strSQL + "";
+                    strSQL = "Select * From " + strSQL;
                 }
 
 				SqlCommand cmdDt;
@@ -355,7 +355,7 @@ namespace GarvoZo
 
                 if (tipConsulta == tipoConsulta.T)
                 {
-                    strSQL = "Select * From " + strSQL + "";
+                    strSQL = "Select * From " + strSQL;
                 }
 
 				SqlCommand cmdDS = null;
@@ -393,7 +393,7 @@ namespace GarvoZo
                             cmdDS.Parameters.Add(pParamSql);
                         }
 
-                        //'Llenamos el dataset
+                        //Llenamos el dataset
                         cmdDS.Connection.Open();
                         // AddWithKey loads primary key information, so the filled tables carry
                         // their keys and constraints.
@@ -542,7 +542,7 @@ namespace GarvoZo
                     cmdDt.Parameters.Add(pParamSql);
                 }
 
-                //'Llenamos el Datatable
+                //Llenamos el Datatable
                 cmdDt.Connection = cConector;
                 cmdDt.Connection.Open();
 
